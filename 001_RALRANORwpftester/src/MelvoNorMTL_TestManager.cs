@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MelvoNor.MTL;
-using MelvoNor.MTL.Storage;
 using System.Diagnostics;
 using MelvoNor;
 using System.IO;

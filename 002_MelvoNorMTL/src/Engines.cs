@@ -3,7 +3,6 @@ namespace MelvoNor.MTL
     using System;
     using System.Collections.Generic;
     using System.Threading;
-    using MelvoNor.MQ.CQC;
 
     public static class Engines
     {

@@ -402,7 +402,7 @@ namespace MelvoNor.MTL
 
                 tu.AddTransactionWriteTable(tableName, locators);
 
-                ISTSdbT<TKey, TValue> unendingTable = locators.GET_WRITE_TABLE();
+                XTable<TKey, TValue> unendingTable = locators.GET_WRITE_TABLE();
 
                 return new XTableMTL<TKey, TValue>(unendingTable, tableName, this);
             }

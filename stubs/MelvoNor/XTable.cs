@@ -335,7 +335,7 @@ namespace MelvoNor.Data
                 }
                 int past = backward
                     ? (low == null ? 1 : IndexComparer.Instance.Compare(index, low))
-                    : (high == null ? -1 : IndexComparer.Instance.Compare(high, index));
+                    : (high == null ? 1 : IndexComparer.Instance.Compare(high, index));
                 if (past < 0 || (past == 0 && !(backward ? lowInclusive : highInclusive)))
                 {
                     yield break;
