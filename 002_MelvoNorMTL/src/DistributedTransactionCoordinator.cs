@@ -56,8 +56,10 @@ namespace MelvoNor.MTL
                 {
                     return;
                 }
-                transactionsDb.Dispose();
+                // Let go of the database before disposing it: its own Dispose calls back here.
+                MelvoNorMTLengine disposedDb = transactionsDb;
                 transactionsDb = null;
+                disposedDb.Dispose();
             }
         }
 
@@ -88,6 +90,7 @@ namespace MelvoNor.MTL
             using (var tr = transactionsDb.GetTransaction())
             {
                 tr.DeleteAll<long, byte>("@sys_dstTranHeader");
+                tr.Commit();
             }
         }
 

@@ -383,12 +383,61 @@ namespace MelvoNor.MTL
             }
         }
 
+        /// <summary>
+        /// Writes the snapshot's rows, committed, into a table of the locator's name, replacing one
+        /// of that name.
+        /// </summary>
         public void RegisterSnapshotTable<T, T1>(Locator locator, XTable<T, T1> tableSnapshot)
         {
+            lock (schema_lock)
+            {
+                DeleteXTableTechnical((string)locator, true);
+
+                lock (_transactionsCoordinator._SYNC_COMMIT)
+                {
+                    XTable<T, T1> snapshotTable = _transactionsCoordinator.StorageEngine.Scheme.CreateXTable<T, T1>(locator);
+                    _transactionsCoordinator.StorageEngine.Scheme.Commit();
+
+                    foreach (Row<T, T1> row in tableSnapshot)
+                    {
+                        snapshotTable[row.Key] = row.Record;
+                    }
+                    snapshotTable.Commit();
+                }
+            }
         }
 
+        /// <summary>
+        /// Where the snapshot exists, the table under its stored name gets exactly the snapshot's
+        /// rows, committed; then the snapshot is dropped with its raw file, and the table's cached
+        /// locators, so that the next transaction opens it afresh.
+        /// </summary>
         public void RestoreTableFromSnapshot(string tableNameForRestore, string snapshotName)
         {
+            lock (schema_lock)
+            {
+                XTable snapshotTable = OpenXTableTechical(snapshotName);
+                if (snapshotTable == null)
+                {
+                    return;
+                }
+
+                XTable table = CreateOrOpenXTableTechical(RalranorTablesSchema.GetUsersTableName(tableNameForRestore), snapshotTable.KeyType, snapshotTable.RecordType);
+                lock (_transactionsCoordinator._SYNC_COMMIT)
+                {
+                    table.Rollback();
+                    table.Clear();
+                    foreach (Row<object, object> row in snapshotTable.Forward())
+                    {
+                        table[row.Key] = row.Record;
+                    }
+                    table.Commit();
+                }
+
+                DeleteXTableTechnical(snapshotName, true);
+            }
+
+            _transactionsCoordinator.TablesCoordinator.DeleteTable(tableNameForRestore);
         }
 
         /// <summary>

@@ -276,7 +276,7 @@ namespace MelvoNor.Data
             Change(key, null);
         }
 
-        internal void ClearAll()
+        public void Clear()
         {
             lock (_sync)
             {
@@ -466,11 +466,6 @@ namespace MelvoNor.Data
             {
                 Remove(row.Key);
             }
-        }
-
-        public void Clear()
-        {
-            ClearAll();
         }
 
         public void Merge(XTable<TKey, TRecord> table)
