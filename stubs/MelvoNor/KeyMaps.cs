@@ -64,7 +64,7 @@ namespace MelvoNor.Data
             switch (value)
             {
                 case byte[] bytes:
-                    return bytes;
+                    return (byte[])bytes.Clone();
                 case string text:
                     return Encoding.UTF8.GetBytes(text);
                 case DateTime date:
