@@ -555,7 +555,8 @@ namespace MelvoNor.Data
             return Rows(Scan(null, true, lastIndex, true, true));
         }
 
-        public IEnumerable<Row<TKey, TRecord>> Backward(byte[] lastIndex, byte[] firstIndex)
+        /// <summary>The index range is given low bound first, as the engine passes it.</summary>
+        public IEnumerable<Row<TKey, TRecord>> Backward(byte[] firstIndex, byte[] lastIndex)
         {
             return Rows(Scan(firstIndex, true, lastIndex, true, true));
         }
@@ -567,7 +568,7 @@ namespace MelvoNor.Data
 
         public IEnumerable<Row<TKey, TRecord>> Backward(TKey lastKey, TKey firstKey)
         {
-            return Backward(IndexOf(lastKey), IndexOf(firstKey));
+            return Backward(IndexOf(firstKey), IndexOf(lastKey));
         }
 
         public XTable<TKey, TRecord> Snapshot()

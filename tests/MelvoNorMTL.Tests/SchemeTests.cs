@@ -30,7 +30,7 @@ namespace MelvoNorMTL.Tests
                 engine.Scheme.DeleteTable("b", true);
                 engine.Scheme.DeleteTables(new List<string> { "c" }, false);
                 engine.Scheme.DeleteTables(new List<string> { "d" }, true);
-                Assert.False(new[] { "a", "b", "c", "d" }.Any(engine.Scheme.IF_TableExists));
+                Assert.DoesNotContain(new[] { "a", "b", "c", "d" }, engine.Scheme.IF_TableExists);
             }
 
             using (var engine = new MelvoNorMTLengine(path))

@@ -80,6 +80,26 @@ namespace MelvoNorMTL.Tests
         }
 
         [Fact]
+        public void TablesAreRegisteredInOneStepOnlyBeforeAnyWrite()
+        {
+            using (var engine = new MelvoNorMTLengine(Temp.File()))
+            {
+                using (var tr = engine.GetTransaction())
+                {
+                    tr.RegisterWriteOrSynchroReadTables(new[] { "t1", "t2" });
+                    tr.Insert<int, string>("t2", 1, "one");
+                    tr.Insert<int, string>("t1", 1, "one");
+                    tr.Commit();
+                }
+                using (var tr = engine.GetTransaction())
+                {
+                    tr.Insert<int, string>("t1", 2, "two");
+                    Assert.ThrowsAny<Exception>(() => tr.RegisterWriteOrSynchroReadTables(new[] { "t2" }));
+                }
+            }
+        }
+
+        [Fact]
         public void ATransactionUsedFromAnotherThreadThrows()
         {
             using (var engine = new MelvoNorMTLengine(Temp.File()))
