@@ -84,7 +84,10 @@ namespace MelvoNor.MTL
                 //Положение в файле компактора, используется для последующей работы
                 ulong posInCompactor = CompacterRawFileReference.Length;
                 if (posInCompactor == 0)
+                {
                     posInCompactor = (ulong)TablesCompactorHeader._CompactorHeaderSize;
+                    WriteCompactorHeader(false, posInCompactor, string.Empty);
+                }
 
                 WriteCompactingState(posInCompactor, new TableCompactingState());
 

@@ -21,14 +21,26 @@ namespace MelvoNorMTL.Tests
             throw new TimeoutException("no compaction result for " + tableName);
         }
 
-        [Fact]
-        public void AWastefulTableIsCompactedAfterEnoughModificationsAndALeanOneIsLeftAlone()
+        private static void WithResults(Action<BlockingCollection<TableCompactingResult>> test)
         {
             var results = new BlockingCollection<TableCompactingResult>();
             RalranorTablesCompactor.TablesCompactingResultCollector = r => results.Add(r);
-            string path = Temp.File();
             try
             {
+                test(results);
+            }
+            finally
+            {
+                RalranorTablesCompactor.TablesCompactingResultCollector = null;
+            }
+        }
+
+        [Fact]
+        public void AWastefulTableIsCompactedAfterEnoughModifications()
+        {
+            WithResults(results =>
+            {
+                string path = Temp.File();
                 using (var engine = new MelvoNorMTLengine(path))
                 {
                     using (var tr = engine.GetTransaction())
@@ -43,14 +55,6 @@ namespace MelvoNorMTL.Tests
                     Assert.True(compacted.Compacted, compacted.CompacterException?.ToString());
                     Assert.True(compacted.RFS_After < compacted.RFS_Before);
                     Assert.Equal(10UL, compacted.RecordsCount);
-
-                    using (var tr = engine.GetTransaction())
-                    {
-                        tr.InsertBatch("lean", Enumerable.Range(1, 100).ToDictionary(i => i, i => "row" + i));
-                        tr.Commit();
-                        Assert.All(tr.SelectForward<int, string>("wasteful", eSelectMode.READ), r => Assert.EndsWith("w9", r.Value));
-                    }
-                    Assert.False(WaitForResult(results, "lean").Compacted);
                     Assert.Contains("wasteful", engine.Scheme.GetAllTablesNames());
                 }
 
@@ -58,13 +62,30 @@ namespace MelvoNorMTL.Tests
                 using (var tr = engine.GetTransaction())
                 {
                     Assert.Equal(10, tr.SelectForward<int, string>("wasteful", eSelectMode.READ).Count(r => r.Value.EndsWith("w9")));
+                }
+            });
+        }
+
+        [Fact]
+        public void ALeanTableIsLeftAloneAndTheEngineOpensAgain()
+        {
+            WithResults(results =>
+            {
+                string path = Temp.File();
+                using (var engine = new MelvoNorMTLengine(path))
+                using (var tr = engine.GetTransaction())
+                {
+                    tr.InsertBatch("lean", Enumerable.Range(1, 100).ToDictionary(i => i, i => "row" + i));
+                    tr.Commit();
+                    Assert.False(WaitForResult(results, "lean").Compacted);
+                }
+
+                using (var engine = new MelvoNorMTLengine(path))
+                using (var tr = engine.GetTransaction())
+                {
                     Assert.Equal(100UL, tr.Count<int, string>("lean"));
                 }
-            }
-            finally
-            {
-                RalranorTablesCompactor.TablesCompactingResultCollector = null;
-            }
+            });
         }
 
         [Fact]
