@@ -115,8 +115,8 @@ namespace MelvoNor
         public override void Append(byte[] batch)
         {
             Volume last = _chain.Volumes.LastOrDefault();
-            if (last == null
-                || (new FileInfo(last.Path).Length > Volume._HeaderSize && (ulong)(new FileInfo(last.Path).Length + batch.Length) > last.Quota))
+            long length = last == null ? 0 : new FileInfo(last.Path).Length;
+            if (last == null || (length > Volume._HeaderSize && (ulong)(length + batch.Length) > last.Quota))
             {
                 last = _chain.AddNext();
             }
