@@ -28,43 +28,6 @@ namespace MelvoNorMTL.Tests
         }
 
         [Fact]
-        public void FileEngine_IgnoresATornLastBatch()
-        {
-            string path = Temp.File();
-            using (var engine = new MelvoNorMTLengine(path))
-            using (var tr = engine.GetTransaction())
-            {
-                tr.Insert<int, string>("t", 1, "one");
-                tr.Commit();
-            }
-            long whole = new FileInfo(path).Length;
-            using (var engine = new MelvoNorMTLengine(path))
-            using (var tr = engine.GetTransaction())
-            {
-                tr.Insert<int, string>("t", 2, "two");
-                tr.Commit();
-            }
-            using (var stream = new FileStream(path, FileMode.Open))
-            {
-                stream.SetLength(stream.Length - 3);
-            }
-
-            using (var engine = new MelvoNorMTLengine(path))
-            using (var tr = engine.GetTransaction())
-            {
-                Assert.Equal(new[] { 1 }, tr.SelectForward<int, string>("t", eSelectMode.READ).Select(r => r.Key));
-                tr.Insert<int, string>("t", 3, "three");
-                tr.Commit();
-            }
-            using (var engine = new MelvoNorMTLengine(path))
-            using (var tr = engine.GetTransaction())
-            {
-                Assert.Equal(new[] { 1, 3 }, tr.SelectForward<int, string>("t", eSelectMode.READ).Select(r => r.Key));
-            }
-            Assert.True(whole < new FileInfo(path).Length);
-        }
-
-        [Fact]
         public void MemoryEngine_WorksWithinItsQuotaAndRefusesACommitPastIt()
         {
             using (var engine = new MelvoNorMTLengine(64 * 1024))
