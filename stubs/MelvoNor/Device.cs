@@ -159,8 +159,7 @@ namespace MelvoNor
                 var writer = new BinaryWriter(Pending());
                 writer.Write(_opDelete);
                 writer.Write(handle);
-                _totalBytes -= (ulong)_files[handle].Length;
-                _files.Remove(handle);
+                ApplyDelete(handle);
             }
         }
 
@@ -259,6 +258,12 @@ namespace MelvoNor
             _totalBytes += (ulong)(file.Length - before);
         }
 
+        private void ApplyDelete(ulong handle)
+        {
+            _totalBytes -= (ulong)_files[handle].Length;
+            _files.Remove(handle);
+        }
+
         private void FlushThread(int thread)
         {
             if (!_pending.TryGetValue(thread, out MemoryStream pending))
@@ -298,8 +303,7 @@ namespace MelvoNor
                     ulong handle = reader.ReadUInt64();
                     if (op == _opDelete)
                     {
-                        _totalBytes -= (ulong)_files[handle].Length;
-                        _files.Remove(handle);
+                        ApplyDelete(handle);
                         continue;
                     }
                     ulong at = reader.ReadUInt64();
