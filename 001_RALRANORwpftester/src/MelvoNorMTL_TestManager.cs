@@ -90,8 +90,7 @@ namespace RALRANOR_wpf_tester
             swAll.Stop();
             if (showTotalExecutionResults)
             {
-                // The "ms" in the time format is minutes again, not milliseconds.
-                Console.WriteLine("ID: {2}; Inserted: {3}; TOTAL: {0} ms; {1} ticks; Now: {4}", swAll.ElapsedMilliseconds, swAll.ElapsedTicks, identifierOfCaller, insertAtOnceQunatity * insertTimes, DateTime.Now.ToString("HH:mm:ss.ms"));
+                Console.WriteLine("ID: {2}; Inserted: {3}; TOTAL: {0} ms; {1} ticks; Now: {4}", swAll.ElapsedMilliseconds, swAll.ElapsedTicks, identifierOfCaller, insertAtOnceQunatity * insertTimes, DateTime.Now.ToString("HH:mm:ss.fff"));
             }
         }
 
@@ -103,7 +102,7 @@ namespace RALRANOR_wpf_tester
             {
                 foreach (TableRow<T, T1> item in tr.SelectForward<T, T1>(tableName, eSelectMode.Fast))
                 {
-                    Console.WriteLine( string.Format("{0}: K: {1}; V: {2}", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss.ms"), item.Key, item.Value));
+                    Console.WriteLine( string.Format("{0}: K: {1}; V: {2}", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"), item.Key, item.Value));
                 }
             }
         }
@@ -120,7 +119,7 @@ namespace RALRANOR_wpf_tester
             {
                 foreach (TableRow<T, T1> item in tr.SelectForward<T, T1>(tableName, eSelectMode.Fast).Take<TableRow<T, T1>>(quantity))
                 {
-                    Console.WriteLine(string.Format("{0}: K: {1}; V: {2}", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss.ms"), item.Key, item.Value));
+                    Console.WriteLine(string.Format("{0}: K: {1}; V: {2}", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"), item.Key, item.Value));
                 }
             }
         }
@@ -181,8 +180,8 @@ namespace RALRANOR_wpf_tester
             sw.Stop();
             
             // Reads the file size right after the transaction is disposed; with the engine-only
-            // constructor _dbPath stays empty, so FileInfo throws here.
-            long i2 = new System.IO.FileInfo(_dbPath).Length ;
+            // constructor _dbPath stays empty and the size is shown as 0.
+            long i2 = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length ;
             // Bytes/row is the whole file size divided by the rows of this call, so rows already
             // in the file also count.
             if (showOutput) { Console.WriteLine("//DONE Insert_Sequential_LongKey_RandomByteValues: FileLen: {3} bytes; Rows: {4}; {0} ms; {1} bytes/row; {2} ms/row", sw.ElapsedMilliseconds, i2 / numberOfRecords, sw.ElapsedMilliseconds / numberOfRecords, i2, numberOfRecords); }
@@ -227,7 +226,7 @@ namespace RALRANOR_wpf_tester
 
             //time
             _stopWatch.Stop();
-            long i2 = new System.IO.FileInfo(_dbPath).Length;
+            long i2 = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length;
             // With quantityToInsert 0 the per-row divisions throw.
             if (showOutput) { Console.WriteLine("//DONE Insert_Random_ByteKey_RandomByteValues: FileLen: {3} bytes; Rows: {4}; {0} ms; {1} bytes/row; {2} ms/row", _stopWatch.ElapsedMilliseconds, i2 / numberOfRecords , _stopWatch.ElapsedMilliseconds / numberOfRecords, i2, quantityToInsert); }
             return rowCount;
@@ -269,7 +268,7 @@ namespace RALRANOR_wpf_tester
             }
             sw.Stop();
 
-            long i2 = new System.IO.FileInfo(_dbPath).Length;
+            long i2 = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length;
             // With quantityOfTables 0 the per-table divisions throw.
             Console.WriteLine("//DONE CREATE_EMPTY_TABLES: FileLen: {0} bytes; Tables: {1}; {2} ms; {3} bytes/table; {4} ms/row", i2, quantityOfTables, sw.ElapsedMilliseconds ,i2 / quantityOfTables, sw.ElapsedMilliseconds / quantityOfTables);
         }

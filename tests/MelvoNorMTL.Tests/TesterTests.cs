@@ -50,6 +50,12 @@ namespace MelvoNorMTL.Tests
                 Assert.Equal(25UL, manager.Insert_Sequential_LongKey_RandomByteValues(5, "seq", 10, true, true));
                 Assert.Equal(50UL, manager.Insert_Random_ByteKey_RandomByteValues(50, 16, 10, "rnd", false, false));
             }
+            using (var engine = new MelvoNorMTLengine(Temp.File()))
+            {
+                var managerOverEngine = new MelvoNorMTL_TestManager(engine);
+                Assert.Equal(3UL, managerOverEngine.Insert_Sequential_LongKey_RandomByteValues(3, "seq", 10, true, false));
+                Assert.Equal(3UL, managerOverEngine.Insert_Random_ByteKey_RandomByteValues(3, 16, 10, "rnd", true, false));
+            }
         }
 
         [Fact]
