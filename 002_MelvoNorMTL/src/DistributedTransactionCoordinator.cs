@@ -46,13 +46,16 @@ namespace MelvoNor.MTL
 
         static object dispose_lock = new object();
 
-        public static void DisposeDistributedTransactionDb()
+        /// <summary>
+        /// Given an engine, disposes the shared database only when that engine is it.
+        /// </summary>
+        public static void DisposeDistributedTransactionDb(MelvoNorMTLengine engine = null)
         {
             // The lock lets two engines disposed at the same time still dispose the shared
             // database only once.
             lock (dispose_lock)
             {
-                if (transactionsDb == null)
+                if (transactionsDb == null || (engine != null && engine != transactionsDb))
                 {
                     return;
                 }

@@ -52,9 +52,10 @@ namespace MelvoNor.MTL
 
             volumeChain.QuotaExceed += new VolumeChain.QuotaExceedDelegate(chain_QuotaExceed);
 
-            // Existing volumes are matched as name.*.extension and added in the order
-            // Directory.GetFiles returns them.
+            // Existing volumes are matched as name.*.extension and added in the order of their
+            // zero-padded numbers, which is the order they were made in.
             var volumes = Directory.GetFiles(dbPath + Path.DirectorySeparatorChar, dbName + ".*." + dbNameExtension);
+            Array.Sort(volumes, StringComparer.Ordinal);
             foreach (string file_path in volumes)
             {
                 Volume new_volume = new Volume(file_path);
@@ -129,9 +130,9 @@ namespace MelvoNor.MTL
 
         public void Dispose()
         {
-            // Disposing any engine also disposes the shared distributed-transaction database used
-            // by every engine.
-            DistributedTransactionCoordinator.DisposeDistributedTransactionDb();
+            // Only the shared distributed-transaction database itself lets go of it here; other
+            // engines leave it to the engines still running.
+            DistributedTransactionCoordinator.DisposeDistributedTransactionDb(this);
             _transactionsCoordinator.StopEngine();
         }
     }

@@ -261,7 +261,9 @@ namespace MelvoNor.MTL
                 }
 
                 //Если очередь не пустая обрабатываем очередную таблицу
-                CompactOneTable();
+                // The next table runs on a new thread, so that this one unwinds and lets go of its
+                // transaction.
+                ((Action)CompactOneTable).DoAsync();
                 return;
             };
 
@@ -397,8 +399,9 @@ namespace MelvoNor.MTL
                     tcr.TS_Before = xTableWrite.Size;
                     tcr.RecordsCount = xTableWrite.Count;
 
-                    // The destination is opened under the loc1 name with the source's key and
-                    // record types.
+                    // The destination is made afresh under the loc1 name with the source's key and
+                    // record types; what an earlier failed compaction left there is dropped first.
+                    _transactionsCoordinator.SchemaCoordinator.DeleteXTableTechnical((string)loc1, true);
                     xTable0 = _transactionsCoordinator.SchemaCoordinator.CreateOrOpenXTableTechical(
                                                                                     (string)loc1,
                                                                                     xTableWrite.KeyType,

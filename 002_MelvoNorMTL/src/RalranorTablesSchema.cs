@@ -13,8 +13,7 @@ namespace MelvoNor.MTL
     public class RalranorTablesSchema
     {
         /// <summary>
-        /// Equality compares TableName while the hash uses CompactedInfoPointer, so two items count
-        /// as equal only when both names match and pointers hash alike in hashed collections.
+        /// Equality and the hash both use TableName.
         /// </summary>
         public class CompareUserTableSchema : IEqualityComparer<UserTableSchema>
         {
@@ -25,9 +24,7 @@ namespace MelvoNor.MTL
 
             public int GetHashCode(UserTableSchema obj)
             {
-            	// Hashing a different field than Equals means set or dictionary lookups depend on
-            	// both the pointer and the name.
-            	return obj.CompactedInfoPointer.GetHashCode();
+            	return obj.TableName.GetHashCode();
             }
         }
         

@@ -41,6 +41,14 @@ namespace MelvoNor.MTL
                 }
             }
 
+            foreach (MelvoNor.MTL.Transaction engineTransaction in enginesTransactions.Values)
+            {
+                if (engineTransaction != null)
+                {
+                    engineTransaction.Dispose();
+                }
+            }
+
             return results.SerializeXml();
         }
 

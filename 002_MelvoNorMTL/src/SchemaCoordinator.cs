@@ -265,7 +265,10 @@ namespace MelvoNor.MTL
                     {
                         // The table is opened before deleting so its raw file handle is still
                         // available afterwards.
-                        tableObject = _transactionsCoordinator.StorageEngine.Scheme.OpenXTable(locator);
+                        lock (_transactionsCoordinator._SYNC_COMMIT)
+                        {
+                            tableObject = _transactionsCoordinator.StorageEngine.Scheme.OpenXTable(locator);
+                        }
                         _transactionsCoordinator.StorageEngine.Scheme.Delete(locator);
                         _transactionsCoordinator.StorageEngine.Scheme.Commit();
 

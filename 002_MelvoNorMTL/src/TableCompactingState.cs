@@ -96,8 +96,8 @@ namespace MelvoNor.MTL
 
             string txt = System.Text.Encoding.ASCII.GetString(bt);
 
-            // Splitting also yields a trailing field of zero-byte padding; only indexes 0 to 4 are
-            // read.
+            // Splitting also yields a trailing field after the last separator, with the zero-byte
+            // padding; only indexes 0 to 4 are read.
             var splitInfo = txt.Split(new string[] { ";" }, StringSplitOptions.None);
             csCS.ActiveTable = Convert.ToInt32(splitInfo[0]);
             csCS.CompactingState = (eState)Convert.ToInt32(splitInfo[1]);
@@ -106,7 +106,7 @@ namespace MelvoNor.MTL
 
             // A record holding only four fields keeps the epoch default for the last compaction
             // time.
-            if (splitInfo.Length > 4)
+            if (splitInfo.Length > 5)
             {
                 csCS.LastCompactionWasMade = new DateTime(Convert.ToInt64(splitInfo[4]));
             }

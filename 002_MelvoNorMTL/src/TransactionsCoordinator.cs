@@ -231,7 +231,7 @@ namespace MelvoNor.MTL
                 this._sync_transactions.ExitWriteLock();
             }
             // Wakes every reservation waiter. Their next pass finds their own transaction gone and
-            // exits.
+            // throws.
             this.mreWriteTransactionLock.Set();
         }
 
@@ -248,6 +248,7 @@ namespace MelvoNor.MTL
             bool awaitingReservationIncludeTablesInDL = false;
 
             TransactionUnit userThreadTransactionUnit = null;
+            Exception scanException = null;
 
             // Loops until the requested tables are reserved. Each pass re-reads the registry under
             // _sync_dl, so a waiter woken by mreWriteTransactionLock checks the current state
@@ -267,8 +268,8 @@ namespace MelvoNor.MTL
                         {
                             this._transactions.TryGetValue(transactionThreadId, out userThreadTransactionUnit);
                             // A transaction that was unregistered, for example by another thread's
-                            // failure, ends the wait quietly without reserving anything.
-                            if (userThreadTransactionUnit == null) break;
+                            // failure or an engine stop, ends the wait with an error.
+                            if (userThreadTransactionUnit == null) throw new Exception("MelvoNor.MTL: TRANSACTION DOESN'T EXIST ANY MORE");
 
                             //No need to do any deadlocking if use did the right thing from the begining
                             if (tablesNames.Except(userThreadTransactionUnit.GetTransactionWriteTablesNames()).Count() == 0) break;
@@ -311,13 +312,19 @@ namespace MelvoNor.MTL
                         }
                         catch (Exception ex)
                         {
-                            this.UnregisterTransaction(transactionThreadId);
-                            throw new Exception("MelvoNor.MTL: Transaction COORD: " + ex.ToString());
+                            scanException = ex;
                         }
                     }
                     finally
                     {
                         this._sync_transactions.ExitReadLock();
+                    }
+
+                    // Unregistered only once the read lock is let go, since it takes the same lock.
+                    if (scanException != null)
+                    {
+                        this.UnregisterTransaction(transactionThreadId);
+                        throw new Exception("MelvoNor.MTL: Transaction COORD: " + scanException.ToString());
                     }
 
                     // Reached with no conflicting holder. The request is moved from the awaiting

@@ -142,7 +142,7 @@ namespace MelvoNor.MTL
 
         public IEnumerable<Row<TKey,TRecord>> Backward(byte[] lastIndex, byte[] firstIndex)
         {
-            return _xtable.Backward(firstIndex, lastIndex);
+            return _xtable.Backward(lastIndex, firstIndex);
         }
 
         public IEnumerable<Row<TKey,TRecord>> Backward(byte[] lastIndex)

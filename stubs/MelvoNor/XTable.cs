@@ -555,8 +555,7 @@ namespace MelvoNor.Data
             return Rows(Scan(null, true, lastIndex, true, true));
         }
 
-        /// <summary>The index range is given low bound first, as the engine passes it.</summary>
-        public IEnumerable<Row<TKey, TRecord>> Backward(byte[] firstIndex, byte[] lastIndex)
+        public IEnumerable<Row<TKey, TRecord>> Backward(byte[] lastIndex, byte[] firstIndex)
         {
             return Rows(Scan(firstIndex, true, lastIndex, true, true));
         }
@@ -568,7 +567,7 @@ namespace MelvoNor.Data
 
         public IEnumerable<Row<TKey, TRecord>> Backward(TKey lastKey, TKey firstKey)
         {
-            return Backward(IndexOf(firstKey), IndexOf(lastKey));
+            return Backward(IndexOf(lastKey), IndexOf(firstKey));
         }
 
         public XTable<TKey, TRecord> Snapshot()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using MelvoNor.MTL;
 using Xunit;
@@ -86,6 +87,72 @@ namespace MelvoNorMTL.Tests
                     Assert.Equal(100UL, tr.Count<int, string>("lean"));
                 }
             });
+        }
+
+        [Fact]
+        public void ACompactionAfterAFailedOneCopiesOnlyTheRowsTheTableHoldsNow()
+        {
+            WithResults(results =>
+            {
+                using (var engine = new MelvoNorMTLengine(200 * 1024))
+                {
+                    Action<Action<Transaction>> committed = work =>
+                    {
+                        using (var tr = engine.GetTransaction())
+                        {
+                            work(tr);
+                            tr.Commit();
+                        }
+                    };
+                    committed(tr => tr.Insert<int, string>("spare", 1, new string('s', 4000)));
+                    for (int round = 0; round < 9; round++)
+                    {
+                        committed(tr => tr.InsertBatch("t", Enumerable.Range(1, 10).ToDictionary(i => i, i => new string('t', 1000))));
+                    }
+                    Assert.ThrowsAny<Exception>(() =>
+                    {
+                        for (int i = 0; i < 1000; i++)
+                        {
+                            committed(tr => tr.Insert<int, string>("filler", i, new string('f', 1000)));
+                        }
+                    });
+                    engine.Scheme.DeleteTable("spare", true);
+                    using (var tr = engine.GetTransaction())
+                    {
+                        tr.InsertBatch("t", Enumerable.Range(1, 10).ToDictionary(i => i, i => "x"));
+                    }
+                    Assert.NotNull(WaitForResult(results, "t").CompacterException);
+
+                    engine.Scheme.DeleteTable("filler", true);
+                    committed(tr =>
+                    {
+                        for (int i = 0; i < 100; i++)
+                        {
+                            if (i < 5)
+                            {
+                                tr.Delete<int, string>("t", i + 1);
+                            }
+                            else
+                            {
+                                tr.Insert<int, string>("t", 6 + i % 5, "x" + i);
+                            }
+                        }
+                    });
+                    TableCompactingResult compacted = WaitForResult(results, "t");
+                    Assert.True(compacted.Compacted, compacted.CompacterException?.ToString());
+                    using (var tr = engine.GetTransaction())
+                    {
+                        Assert.Equal(new[] { 6, 7, 8, 9, 10 }, tr.SelectForward<int, string>("t", eSelectMode.READ).Select(r => r.Key));
+                    }
+                }
+            });
+        }
+
+        [Fact]
+        public void TheQueuesSchemaComparerHashesTheNameItCompares()
+        {
+            var comparer = new RalranorTablesSchema.CompareUserTableSchema();
+            Assert.Single(new HashSet<UserTableSchema>(new[] { new UserTableSchema { TableName = "t", CompactedInfoPointer = 1 }, new UserTableSchema { TableName = "t", CompactedInfoPointer = 2 } }, comparer));
         }
 
         [Fact]

@@ -22,6 +22,9 @@ namespace MelvoNorMTL.Tests
             using (var first = new MelvoNorMTLengine(Temp.File()))
             using (var second = new MelvoNorMTLengine(Temp.File()))
             {
+                new MelvoNorMTLengine(Temp.File()).Dispose();
+                Assert.NotNull(DistributedTransactionCoordinator.GetFailedTransactionsList());
+
                 using (var tr1 = first.GetTransaction())
                 using (var tr2 = second.GetTransaction())
                 {
@@ -71,6 +74,7 @@ namespace MelvoNorMTL.Tests
                 Assert.Equal(new[] { "before" }, Values(first, "t"));
                 Assert.Empty(DistributedTransactionCoordinator.GetFailedTransactionsList());
             }
+            DistributedTransactionCoordinator.DisposeDistributedTransactionDb();
         }
 
         [Fact]
@@ -100,6 +104,7 @@ namespace MelvoNorMTL.Tests
                 }
                 Assert.Equal(new[] { "after", "after" }, Values(engine, "t"));
             }
+            coordinator.Dispose();
 
             DistributedTransactionCoordinator.CreateDistributedTransactionsDb(coordinatorPath);
             Assert.Equal(new[] { id }, DistributedTransactionCoordinator.GetFailedTransactionsList());
@@ -110,6 +115,7 @@ namespace MelvoNorMTL.Tests
                 DistributedTransactionCoordinator.DeleteFailedTransactionsRecords();
                 Assert.Empty(DistributedTransactionCoordinator.GetFailedTransactionsList());
             }
+            DistributedTransactionCoordinator.DisposeDistributedTransactionDb();
         }
     }
 }

@@ -2,8 +2,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using MelvoNor.MTL;
 using MelvoNor.MTL.Utils.Files;
+using RALRANOR_wpf_tester;
 using Xunit;
 
 namespace MelvoNorMTL.Tests
@@ -83,6 +85,17 @@ namespace MelvoNorMTL.Tests
             });
             Assert.Contains("<string>5</string>", both);
             Assert.Contains("@@unrecognizedCommand@@", both);
+            Engines._RMQC.ExecuteCommands(new List<RemoteCommand> { new RemoteCommand { EngineName = "remote", Command = "COUNT", Parameters = "r;System.Int64;System.String;READ_SYNCHRO".Split(';') } });
+            var writer = new Thread(() =>
+            {
+                using (var tr = engine.GetTransaction())
+                {
+                    tr.Insert<long, string>("r", 6, "v6");
+                    tr.Commit();
+                }
+            });
+            writer.Start();
+            Assert.True(writer.Join(5000));
 
             Engines.RemoveEngine("remote");
             Assert.Null(Engines.GetEngine("remote"));
@@ -100,6 +113,7 @@ namespace MelvoNorMTL.Tests
                     tr.Insert<int, string>("a", 1, "a1");
                     tr.Insert<int, string>("a", 2, "a2");
                     tr.Insert<string, long>("b", "k", 7);
+                    tr.Insert<int, Car>("c", 1, new Car { LicencePlate = "LP-1" });
                     tr.Commit();
                 }
                 engine.Backup(backupPath).StartBackup();
@@ -111,6 +125,7 @@ namespace MelvoNorMTL.Tests
                 {
                     Assert.Equal(new[] { "a1", "a2" }, tr.SelectForward<int, string>("a", eSelectMode.READ).Select(r => r.Value));
                     Assert.Equal(7L, tr.Select<string, long>("b", eSelectMode.READ, "k").Value);
+                    Assert.Equal("LP-1", tr.Select<int, Car>("c", eSelectMode.READ, 1).Value.LicencePlate);
                 }
             }
         }

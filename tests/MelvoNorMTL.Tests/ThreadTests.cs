@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using MelvoNor.MTL;
@@ -77,6 +78,38 @@ namespace MelvoNorMTL.Tests
                     Assert.Equal(values[0], values[1]);
                 }
             }
+        }
+
+        [Fact]
+        public void AFailedReservationScanUnregistersTheTransaction()
+        {
+            var coordinator = new TransactionsCoordinator(MelvoNor.Data.StorageEngine.FromMemory(1 << 20));
+            Transaction tr = coordinator.GetTransaction();
+            Assert.Contains("Transaction COORD", Assert.ThrowsAny<Exception>(() => coordinator.RegisterWriteTablesForTransaction(tr.ManagedThreadId, null)).Message);
+            Assert.False(coordinator.IfUserStillCanRegisterMutatableTables(tr.ManagedThreadId, new List<string>()));
+        }
+
+        [Fact]
+        public void AWriterWaitingForATableThrowsWhenTheEngineStops()
+        {
+            var engine = new MelvoNorMTLengine(Temp.File());
+            Exception error = null;
+            var waiter = new Thread(() =>
+            {
+                using (var tr = engine.GetTransaction())
+                {
+                    error = Record.Exception(() => tr.Insert<int, string>("t", 2, "two"));
+                }
+            });
+            using (var tr = engine.GetTransaction())
+            {
+                tr.Insert<int, string>("t", 1, "one");
+                waiter.Start();
+                Thread.Sleep(300);
+                engine.Dispose();
+            }
+            Assert.True(waiter.Join(5000));
+            Assert.NotNull(error);
         }
 
         [Fact]

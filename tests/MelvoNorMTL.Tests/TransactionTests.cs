@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using MelvoNor.MTL;
 using Xunit;
 
@@ -84,6 +85,19 @@ namespace MelvoNorMTL.Tests
                 Assert.Equal(10, tr.MaxRow<int, string>("t", false).Key);
                 Assert.Equal(-3, tr.MinRow<int, string>("t", true).Key);
             }
+        }
+
+        [Fact]
+        public void Reads_ABackwardIndexRangeRunsFromTheLastIndexDown()
+        {
+            var coordinator = new TransactionsCoordinator(MelvoNor.Data.StorageEngine.FromMemory(1 << 20));
+            Transaction tr = coordinator.GetTransaction();
+            XTableMTL<string, string> table = coordinator.Get_Table_Write<string, string>("t", tr.ManagedThreadId);
+            foreach (string key in new[] { "a", "b", "c", "d" })
+            {
+                table[key] = key;
+            }
+            Assert.Equal(new[] { "c", "b" }, table.Backward(Encoding.UTF8.GetBytes("c"), Encoding.UTF8.GetBytes("b")).Select(r => r.Key));
         }
 
         [Fact]

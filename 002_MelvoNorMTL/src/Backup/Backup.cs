@@ -85,8 +85,8 @@ namespace MelvoNor.MTL.Backup
                             XTable currentTable = _engine.Scheme.OpenXTable(new Locator(currentComplexTableName));
 
                             backup_TableHeader.TableName = currentComplexTableName;
-                            backup_TableHeader.KeyType = currentTable.KeyType.ToString();
-                            backup_TableHeader.RecordType = currentTable.RecordType.ToString();
+                            backup_TableHeader.KeyType = currentTable.KeyType.AssemblyQualifiedName;
+                            backup_TableHeader.RecordType = currentTable.RecordType.AssemblyQualifiedName;
                             backup_TableHeader.KeyMap = currentTable.KeyMap.ToString();
 
                             strAsXml = backup_TableHeader.SerializeXml();
@@ -198,8 +198,8 @@ namespace MelvoNor.MTL.Backup
 
                                 backup_TableHeader = Encoding.UTF8.GetString(tableHeaderEncodingRecord_ByteArrayByHeaderInformation).DeserializeXml<Backup_TableHeader>();
 
-                                // Key and record types are rebuilt from their stored full names
-                                // with Type.GetType; a type that cannot be resolved gives null.
+                                // Key and record types are rebuilt from their stored assembly-qualified
+                                // names with Type.GetType; a type that cannot be resolved gives null.
                                 currentComplexTableXTableObject = _engine.Scheme.CreateXTable(new Locator(backup_TableHeader.TableName), Type.GetType(backup_TableHeader.KeyType), Type.GetType(backup_TableHeader.RecordType));
                                 _engine.Scheme.Commit();
 
@@ -212,7 +212,7 @@ namespace MelvoNor.MTL.Backup
 
                                 // A record type of System.Object is read back as a string, and the
                                 // header keeps that change for the rest of this table's rows.
-                                if (backup_TableHeader.RecordType == "System.Object")
+                                if (Type.GetType(backup_TableHeader.RecordType) == typeof(object))
                                 {
                                     backup_TableHeader.RecordType = "System.String";
                                 }

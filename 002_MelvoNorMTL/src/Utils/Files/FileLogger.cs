@@ -17,20 +17,25 @@ namespace MelvoNor.MTL.Utils.Files
         {
             path = path == String.Empty ? "D:\\temp\\RALRANOR\\stat_" + DateTime.Now.Ticks + ".csv" : path;
            
-            if (fs != null)
+            lock (lock_fs)
             {
-                fs.Flush();
-                fs.Close();
-            }
+                if (fs != null)
+                {
+                    fs.Flush();
+                    fs.Close();
+                }
 
-            fs = new FileStream(path, FileMode.Append, FileAccess.Write);
+                fs = new FileStream(path, FileMode.Append, FileAccess.Write);
+            }
         }
 
         public static void WriteToFileLogger(byte[] bt)
         {
-
-            fs.Write(bt, 0, bt.Count());
-            fs.Flush();
+            lock (lock_fs)
+            {
+                fs.Write(bt, 0, bt.Count());
+                fs.Flush();
+            }
         }
 
         public static void WriteToFileLoggerAscii(string a)
