@@ -14,18 +14,17 @@ namespace MelvoNor.MTL
         private static ReaderWriterLockSlim _sync_engines = new ReaderWriterLockSlim();
         private static Dictionary<string, MelvoNorMTLengine> _engines = new Dictionary<string, MelvoNorMTLengine>();
         /// <summary>
-        /// Re-registering a name disposes the engine it held before; because of the dispose in
-        /// MelvoNorMTLengine, that also closes the shared distributed-transaction database.
+        /// Re-registering a name disposes the engine it held before.
         /// </summary>
         public static void AddEngine(string engineName, MelvoNorMTLengine engine)
         {
             _sync_engines.EnterWriteLock();
             try
             {
-                MelvoNorMTLengine new_engine = null;
-                if (_engines.TryGetValue(engineName, out new_engine))
+                MelvoNorMTLengine old_engine = null;
+                if (_engines.TryGetValue(engineName, out old_engine))
                 {
-                    new_engine.Dispose();
+                    old_engine.Dispose();
                     _engines[engineName] = engine;
                 }
                 else
@@ -51,10 +50,10 @@ namespace MelvoNor.MTL
             _sync_engines.EnterWriteLock();
             try
             {
-                MelvoNorMTLengine new_engine = null;
-                if (_engines.TryGetValue(engineName, out new_engine))
+                MelvoNorMTLengine removed_engine = null;
+                if (_engines.TryGetValue(engineName, out removed_engine))
                 {
-                    new_engine.Dispose();
+                    removed_engine.Dispose();
                     _engines.Remove(engineName);
                 }
             }

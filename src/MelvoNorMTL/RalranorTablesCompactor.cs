@@ -230,12 +230,12 @@ namespace MelvoNor.MTL
                     {
                         CompactorIsActive = true;
 
-                        Action aa = () =>
+                        Action compactOneTable = () =>
                         {
                             CompactOneTable();
                         };
 
-                        aa.DoAsync();
+                        compactOneTable.DoAsync();
                     }
                 }
             }
@@ -244,7 +244,7 @@ namespace MelvoNor.MTL
         private void CompactOneTable()
         {
             TableCompactingResult tcr = new TableCompactingResult(); 
-            Action<TableCompactingResult> aa = (tcresult) =>
+            Action<TableCompactingResult> finishTable = (tcresult) =>
             {
                 TablesCompactingResultHasArrived(tcresult);
                 // After more than 10 compactions that got past the wasted-space check, the chain
@@ -304,7 +304,7 @@ namespace MelvoNor.MTL
                 if (DateTime.UtcNow.Subtract(tcStateBefore.LastCompactionWasMade).TotalMinutes <
                     COMPACTION_DIFF_BETWEEN_COMPACTS_IN_MINUTES)
                 {
-                    aa(tcr);
+                    finishTable(tcr);
                     return;
                 }
 
@@ -312,7 +312,7 @@ namespace MelvoNor.MTL
 
                 XTable xTable = null;
                 Locator loc0 = null;
-                XTable xTable0 = null;
+                XTable xTableDestination = null;
                 Locator loc1 = null;
 
                 int futureActiveTable = 0;
@@ -342,7 +342,7 @@ namespace MelvoNor.MTL
                 {
                     tcr.RealTableName = userTableName;
 
-                    aa(tcr);
+                    finishTable(tcr);
                     return;
                 }
 
@@ -360,7 +360,7 @@ namespace MelvoNor.MTL
                         TableCompactingResult.CompactingStartegies.Compact_When_WastedToTableSize_ExceedsPercentage,
                         20))
                 {
-                    aa(tcr);
+                    finishTable(tcr);
                     return;
                 }
 
@@ -388,7 +388,7 @@ namespace MelvoNor.MTL
                         xTableWrite = wl.XTable;
                     if (xTableWrite == null)
                     {
-                        aa(tcr);
+                        finishTable(tcr);
                         return;
                     }
 
@@ -402,39 +402,39 @@ namespace MelvoNor.MTL
                     // The destination is made afresh under the loc1 name with the source's key and
                     // record types; what an earlier failed compaction left there is dropped first.
                     _transactionsCoordinator.SchemaCoordinator.DeleteXTableTechnical((string)loc1, true);
-                    xTable0 = _transactionsCoordinator.SchemaCoordinator.CreateOrOpenXTableTechical(
+                    xTableDestination = _transactionsCoordinator.SchemaCoordinator.CreateOrOpenXTableTechical(
                                                                                     (string)loc1,
                                                                                     xTableWrite.KeyType,
                                                                                     xTableWrite.RecordType);
-                    if (xTable0 == null)
+                    if (xTableDestination == null)
                     {
-                        aa(tcr);
+                        finishTable(tcr);
                         return;
                     }
 
-                    xTable0.BlockCapacity = 1;
-                    xTable0.CacheCapacity = 1;
+                    xTableDestination.BlockCapacity = 1;
+                    xTableDestination.CacheCapacity = 1;
 
                     ITableProperties tableProps = _transactionsCoordinator.TablesCoordinator.GetTableProperties(userTableName);
                     if (tableProps != null && tableProps.KeyMap != null)
-                        xTable0.KeyMap = tableProps.KeyMap;
+                        xTableDestination.KeyMap = tableProps.KeyMap;
                     else
-                        xTable0.KeyMap = xTableWrite.KeyMap;
+                        xTableDestination.KeyMap = xTableWrite.KeyMap;
                     if (tableProps != null && tableProps.RecordPersist != null)
-                        xTable0.RecordPersist = tableProps.RecordPersist;
+                        xTableDestination.RecordPersist = tableProps.RecordPersist;
                     else
-                        xTable0.RecordPersist = xTableWrite.RecordPersist;
+                        xTableDestination.RecordPersist = xTableWrite.RecordPersist;
 
                     // Handles are stored under the slot each table will occupy once ActiveTable
                     // flips below.
                     if (futureActiveTable == 0)
                     {
-                        tcStateBefore.Table0handle = xTable0.RawFile.Handle;
+                        tcStateBefore.Table0handle = xTableDestination.RawFile.Handle;
                         tcStateBefore.Table1handle = xTableWrite.RawFile.Handle;
                     }
                     else
                     {
-                        tcStateBefore.Table1handle = xTable0.RawFile.Handle;
+                        tcStateBefore.Table1handle = xTableDestination.RawFile.Handle;
                         tcStateBefore.Table0handle = xTableWrite.RawFile.Handle;
                     }
 
@@ -447,23 +447,23 @@ namespace MelvoNor.MTL
                     {
                         foreach (MelvoNor.Data.Row<object, object> row in xTableWrite.Forward())
                         {
-                            xTable0[row.Key] = row.Record;
+                            xTableDestination[row.Key] = row.Record;
                         }
 
                         // A failed copy or commit leaves the state at
                         // DESTINATION_TABLE_IS_CREATED, which restart handles by deleting the
                         // destination.
-                        xTable0.Commit();
+                        xTableDestination.Commit();
                     }
                     catch (Exception ex)
                     {
                         tcr.CompacterException = ex;
-                        aa(tcr);
+                        finishTable(tcr);
                         return;
                     }
 
-                    tcr.RFS_After = xTable0.RawFile.Length;
-                    tcr.TS_After = xTable0.Size;
+                    tcr.RFS_After = xTableDestination.RawFile.Length;
+                    tcr.TS_After = xTableDestination.Size;
                     tcr.Compacted = true;
 
                     // Flips ActiveTable between 0 and 1: 0 * (-1) + 1 = 1 and 1 * (-1) + 1 = 0.
@@ -496,11 +496,11 @@ namespace MelvoNor.MTL
             catch (Exception ex)
             {
                 tcr.CompacterException = ex;
-                aa(tcr);
+                finishTable(tcr);
                 return;
             }
 
-            aa(tcr);
+            finishTable(tcr);
             return;
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using System.Collections.Generic;
 
 using MelvoNor.Data;
@@ -149,7 +148,6 @@ namespace MelvoNor.MTL
         /// Guards every read and write of the name map across the three methods above.
         /// </summary>
         private object table_lock = new object();
-        private ReaderWriterLockSlim _sync = new ReaderWriterLockSlim();
         /// <summary>
         /// Does nothing unless the compactor is switched on; otherwise makes sure a schema record
         /// exists, then compacts.

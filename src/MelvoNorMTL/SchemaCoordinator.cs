@@ -35,7 +35,7 @@ namespace MelvoNor.MTL
         /// <summary>
         /// System table that maps internal component names to raw file handles.
         /// </summary>
-        public const string sys_SystemTablesInRawFiles_stringName = ("@sys" + "_" + "SystemTablesInRawFiles_Names");
+        public const string sys_SystemTablesInRawFiles_stringName = "@sys_SystemTablesInRawFiles_Names";
 
         private TransactionsCoordinator _transactionsCoordinator = null;
 
@@ -132,7 +132,7 @@ namespace MelvoNor.MTL
             {
                 si.Size = _transactionsCoordinator.StorageEngine.Scheme.Size;
                 si.SystemSize = _transactionsCoordinator.StorageEngine.Scheme.SystemSize;
-                si.RawFileLength = (ulong)_transactionsCoordinator.StorageEngine.Scheme.RawFile.Length;
+                si.RawFileLength = _transactionsCoordinator.StorageEngine.Scheme.RawFile.Length;
             }
 
             return si;

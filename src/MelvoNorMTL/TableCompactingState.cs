@@ -92,26 +92,26 @@ namespace MelvoNor.MTL
 
         public static TableCompactingState GetTableCompactingStateFromByteArray(byte[] bt)
         {
-            TableCompactingState csCS = new TableCompactingState();
+            TableCompactingState tcs = new TableCompactingState();
 
             string txt = System.Text.Encoding.ASCII.GetString(bt);
 
             // Splitting also yields a trailing field after the last separator, with the zero-byte
             // padding; only indexes 0 to 4 are read.
             var splitInfo = txt.Split(new string[] { ";" }, StringSplitOptions.None);
-            csCS.ActiveTable = Convert.ToInt32(splitInfo[0]);
-            csCS.CompactingState = (eState)Convert.ToInt32(splitInfo[1]);
-            csCS.Table0handle = Convert.ToUInt64(splitInfo[2]);
-            csCS.Table1handle = Convert.ToUInt64(splitInfo[3]);
+            tcs.ActiveTable = Convert.ToInt32(splitInfo[0]);
+            tcs.CompactingState = (eState)Convert.ToInt32(splitInfo[1]);
+            tcs.Table0handle = Convert.ToUInt64(splitInfo[2]);
+            tcs.Table1handle = Convert.ToUInt64(splitInfo[3]);
 
             // A record holding only four fields keeps the epoch default for the last compaction
             // time.
             if (splitInfo.Length > 5)
             {
-                csCS.LastCompactionWasMade = new DateTime(Convert.ToInt64(splitInfo[4]));
+                tcs.LastCompactionWasMade = new DateTime(Convert.ToInt64(splitInfo[4]));
             }
 
-            return csCS;
+            return tcs;
         }
     }
 }

@@ -144,8 +144,6 @@ namespace MelvoNor.MTL.Backup
             Backup_TableHeader backup_TableHeader = null;
             Backup_Record backup_Record = null;
 
-            string StringForProcessPurpouse = string.Empty;
-
             byte[] tableHeaderEncodingRecord_Header4bytes = null;
             byte[] tableHeaderEncodingRecord_Header2bytes = null;
             byte[] tableHeaderEncodingRecord_ByteArrayByHeaderInformation = null;

@@ -43,7 +43,7 @@ namespace MelvoNor.MTL.Utils.Serialization
                 object item = null;
                 using (StringReader textReader = new StringReader(str))
                 {
-                    item = serializer.Deserialize(new StringReader(str));
+                    item = serializer.Deserialize(textReader);
                     textReader.Close();
                 }
                 return (T)item;
@@ -64,7 +64,7 @@ namespace MelvoNor.MTL.Utils.Serialization
                 object item = null;
                 using (StringReader textReader = new StringReader(str))
                 {
-                    item = serializer.Deserialize(new StringReader(str));
+                    item = serializer.Deserialize(textReader);
                     textReader.Close();
                 }
                 return item;
