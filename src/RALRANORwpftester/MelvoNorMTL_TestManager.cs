@@ -17,7 +17,7 @@ namespace RALRANOR_wpf_tester
         private string _dbPath = string.Empty;
         #endregion Vars
 
-        #region Consotuctor
+        #region Constructor
         public MelvoNorMTL_TestManager(MelvoNor.MTL.MelvoNorMTLengine ralranor_engine) 
         {
             _ralranor_engine = ralranor_engine; 
@@ -181,10 +181,10 @@ namespace RALRANOR_wpf_tester
             
             // Reads the file size right after the transaction is disposed; with the engine-only
             // constructor _dbPath stays empty and the size is shown as 0.
-            long i2 = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length ;
+            long fileLength = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length ;
             // Bytes/row is the whole file size divided by the rows of this call, so rows already
             // in the file also count.
-            if (showOutput) { Console.WriteLine("//DONE Insert_Sequential_LongKey_RandomByteValues: FileLen: {3} bytes; Rows: {4}; {0} ms; {1} bytes/row; {2} ms/row", sw.ElapsedMilliseconds, i2 / numberOfRecords, sw.ElapsedMilliseconds / numberOfRecords, i2, numberOfRecords); }
+            if (showOutput) { Console.WriteLine("//DONE Insert_Sequential_LongKey_RandomByteValues: FileLen: {3} bytes; Rows: {4}; {0} ms; {1} bytes/row; {2} ms/row", sw.ElapsedMilliseconds, fileLength / numberOfRecords, sw.ElapsedMilliseconds / numberOfRecords, fileLength, numberOfRecords); }
             return rowCount;
         }
 
@@ -226,9 +226,9 @@ namespace RALRANOR_wpf_tester
 
             //time
             _stopWatch.Stop();
-            long i2 = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length;
+            long fileLength = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length;
             // With quantityToInsert 0 the per-row divisions throw.
-            if (showOutput) { Console.WriteLine("//DONE Insert_Random_ByteKey_RandomByteValues: FileLen: {3} bytes; Rows: {4}; {0} ms; {1} bytes/row; {2} ms/row", _stopWatch.ElapsedMilliseconds, i2 / numberOfRecords , _stopWatch.ElapsedMilliseconds / numberOfRecords, i2, quantityToInsert); }
+            if (showOutput) { Console.WriteLine("//DONE Insert_Random_ByteKey_RandomByteValues: FileLen: {3} bytes; Rows: {4}; {0} ms; {1} bytes/row; {2} ms/row", _stopWatch.ElapsedMilliseconds, fileLength / numberOfRecords , _stopWatch.ElapsedMilliseconds / numberOfRecords, fileLength, quantityToInsert); }
             return rowCount;
         }
 
@@ -268,9 +268,9 @@ namespace RALRANOR_wpf_tester
             }
             sw.Stop();
 
-            long i2 = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length;
+            long fileLength = _dbPath == string.Empty ? 0 : new System.IO.FileInfo(_dbPath).Length;
             // With quantityOfTables 0 the per-table divisions throw.
-            Console.WriteLine("//DONE CREATE_EMPTY_TABLES: FileLen: {0} bytes; Tables: {1}; {2} ms; {3} bytes/table; {4} ms/row", i2, quantityOfTables, sw.ElapsedMilliseconds ,i2 / quantityOfTables, sw.ElapsedMilliseconds / quantityOfTables);
+            Console.WriteLine("//DONE CREATE_EMPTY_TABLES: FileLen: {0} bytes; Tables: {1}; {2} ms; {3} bytes/table; {4} ms/row", fileLength, quantityOfTables, sw.ElapsedMilliseconds ,fileLength / quantityOfTables, sw.ElapsedMilliseconds / quantityOfTables);
         }
 
 
